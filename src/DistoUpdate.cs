@@ -357,6 +357,14 @@ namespace DistoUpdate
       update.Text = "Update";
       update.Click += StartWrite;
       menu.MenuItems.Add(update);
+      MenuItem check = new MenuItem();
+      check.Text = "Check";
+      check.Click += CheckPort;
+      menu.MenuItems.Add(check);
+      MenuItem disconnect = new MenuItem();
+      disconnect.Text = "Disconnect";
+      disconnect.Click += ClosePort;
+      menu.MenuItems.Add(disconnect);
       f.Menu = menu;
      }
      
