@@ -73,6 +73,8 @@ namespace DistoUpdate
     static int actSum;
     static int actType;
     static bool write = false;
+    // Guards address, blocks, timeout and checksum, which the timer and the receive thread share.
+    static object sync = new object();
 
     static void Log(String msg)
     {
@@ -101,7 +103,9 @@ namespace DistoUpdate
       }
      }
      catch
-     {}
+     {
+      LogLn("DistoXDump.bin not written");
+     }
     }
 
     internal static bool IsConnected()
@@ -183,9 +187,11 @@ namespace DistoUpdate
        if(actIdx == 8 && actType != ':' || actIdx == 8+256)
        {
         actIdx = 0;
-        // A block counts as done only if the echoed address matches. For a write, the device's
-        // 16-bit sum must also equal the sum sent, otherwise the timer resends.
-        if(actAddr == address && (actType == ':' || (actType == ';' && actSum == checksum)))
+        bool done = false;
+        lock(sync)
+        // A block counts as done only if a transfer is running and the echoed address matches. For
+        // a write, the device's 16-bit sum must also equal the sum sent, otherwise the timer resends.
+        if(blocks > 0 && actAddr == address && (actType == ':' || (actType == ';' && actSum == checksum)))
         {
          address += 256;
          blocks--;
@@ -195,10 +201,12 @@ namespace DistoUpdate
           // Restarts the 12-second window each time a block succeeds.
           timeout = 12;
          }
-         // Marshals to the UI thread because DataReceived fires on a worker thread and the log
-         // TextBox may only be touched from the UI thread.
-         f.Invoke(serHandler);
+         done = true;
         }
+        // Marshals to the UI thread because DataReceived fires on a worker thread and the log
+        // TextBox may only be touched from the UI thread; outside the lock, which the UI thread
+        // may be waiting for.
+        if(done) f.Invoke(serHandler);
        }
       }
      }
@@ -223,6 +231,7 @@ namespace DistoUpdate
 
     static void TimerEvent(object o, EventArgs a)
     {
+     lock(sync)
      if(blocks > 0)
      {
       timeout--;
