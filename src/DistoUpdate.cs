@@ -260,8 +260,7 @@ namespace DistoUpdate
      }
     }
 
-    static void 
-    	 SerialEvent(object o, EventArgs a)
+    static void SerialEvent(object o, EventArgs a)
     {
      // Prints one dot for each completed 1 KB of progress.
      if((address & 1023) == 0) Log(".");
